@@ -35,6 +35,7 @@ namespace Tests
                 Assert.Contains(section, cfg);
             Assert.Contains("InventoryCapacity = 200", cfg);
             Assert.Contains("wkstations: inactive (enter TRACK).", g.Run("wkstations"));
+            Assert.Contains("Unknown command: wkstation", g.Run("wkstation info"));
         }
 
         [Fact]
@@ -77,7 +78,9 @@ namespace Tests
             Assert.Equal(5, stations.Count(s => s.Contains(" (-3144.73, 15.00, ")));
             Assert.Equal(5, stations.Count(s => s.Contains(" (3144.73, 15.00, ")));
             Assert.Equal(15, TestGame.Lines(g.Run("/list TheRadarBody"), "TheRadarBody").Count(l => l.EndsWith(" active")));
-            Assert.Contains("MapLabel: title=RADAR 01 [", g.Run("/show GeneratorButton_01"));
+            string button = g.Run("/show GeneratorButton_01");
+            Assert.Contains("CL_Button: active=True maxPresses=1", button);
+            Assert.Contains("MapLabel: title=RADAR 01 [", button);
             Assert.Contains("CL_Button: active=True maxPresses=0", g.Run("/show RoofElevatorButton"));
             Assert.Contains("CL_Lamp: lampActive=True", g.Run("/show RoofElevatorLamp"));
             Assert.Contains("34 objects", g.Run("/list Roaches_"));

@@ -45,7 +45,6 @@ namespace UnityEngine
         [SerializeField] Material[] materials = Array.Empty<Material>();
         [NonSerialized] bool instanced;
         [NonSerialized] MaterialPropertyBlock block;
-        public bool enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
 
