@@ -154,7 +154,6 @@ namespace UnityEngine
     {
         static Texture2D white, black;
         Color[] pixels;
-        bool readable = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -173,10 +172,11 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetPixel(int x, int y, Color color) => SetPixels(x, y, color);
-        public void SetPixels(Color[] colors) { if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable."); pixels = (Color[])colors.Clone(); }
-        void SetPixels(int x, int y, Color color) { if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable."); pixels[y * width + x] = color; }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) { readable = false; pixels = null; } }
+        // Pixels can be written until Apply makes the texture no longer readable.
+        Color[] Pixels => pixels ?? throw new InvalidOperationException("Texture '" + name + "' is not readable.");
+        public void SetPixel(int x, int y, Color color) => Pixels[y * width + x] = color;
+        public void SetPixels(Color[] colors) => Array.Copy(colors, Pixels, Pixels.Length);
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) pixels = null; }
 
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
     }
