@@ -53,7 +53,7 @@ public static class Host
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
     static Vector3 V(string[] w) => new Vector3(F(w[1]), F(w[2]), F(w[3]));
 
-    static GameObject Find(string name) =>
+    internal static GameObject Find(string name) =>
         Engine.objects.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && !g.IsAsset && g.name == name);
 
     static void Act(string[] w)
@@ -61,7 +61,6 @@ public static class Host
         ENT_Player player = ENT_Player.playerObject;
         CL_CameraControl rig = player.GetComponentInChildren<CL_CameraControl>(true);
         string arg = w.Length > 1 ? string.Join(" ", w.Skip(1)) : "";
-        GameObject target = Find(w[0] == "/buy" && w.Length > 1 ? w[1] : arg);
         switch (w[0])
         {
             case "/map": MapLoader.Load(arg); break;
@@ -75,7 +74,7 @@ public static class Host
                 else Print("Unknown key: " + arg);
                 break;
             case "/press":
-                CL_Button button = target?.GetComponent<CL_Button>();
+                CL_Button button = Find(arg)?.GetComponent<CL_Button>();
                 if (button != null) button.Press();
                 else Print("No button on " + arg);
                 break;
@@ -89,7 +88,7 @@ public static class Host
                 UnityEngine.Object.Destroy(held);
                 break;
             case "/buy":
-                ENV_VendingMachine vm = target?.GetComponentInChildren<ENV_VendingMachine>(true);
+                ENV_VendingMachine vm = Find(w[1])?.GetComponentInChildren<ENV_VendingMachine>(true);
                 if (vm != null) vm.Buy(int.Parse(w[2], CultureInfo.InvariantCulture));
                 else Print("No vending machine " + w[1]);
                 break;
@@ -106,6 +105,7 @@ public static class Host
                 Print($"{found.Length} objects");
                 break;
             case "/show":
+                GameObject target = Find(arg);
                 if (target == null) { Print("No object " + arg); break; }
                 Print($"{target.name} position {target.transform.position} local {target.transform.localPosition} scale {target.transform.localScale} layer {target.layer} {(target.activeInHierarchy ? "active" : "inactive")}");
                 foreach (Component c in target.components.Where(c => c is not Transform))

@@ -61,8 +61,7 @@ namespace Tests
         public static string[] Stations(int count) => Enumerable.Range(1, count).Select(i => "wkstation " + i).ToArray();
 
         /// <summary>The live world object of that name.</summary>
-        public static GameObject Find(string name) =>
-            Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name && !g.IsAsset);
+        public static GameObject Find(string name) => Host.Find(name);
 
         public static string[] Lines(string text, string prefix) =>
             text.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix, StringComparison.Ordinal)).ToArray();
