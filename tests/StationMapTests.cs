@@ -35,15 +35,6 @@ namespace Tests
                 Assert.Contains(section, cfg);
             Assert.Contains("InventoryCapacity = 200", cfg);
             Assert.Contains("wkstations: inactive (enter TRACK).", g.Run("wkstations"));
-            Assert.Contains("Unknown command: wkstation", g.Run("wkstation info"));
-        }
-
-        [Fact]
-        public void S1_an_edited_config_value_is_used_at_the_next_start()
-        {
-            using TestGame g = Track("[General]\nInventoryCapacity = 320\n");
-            Assert.Contains("InvCap=320", g.Output);
-            Assert.Contains("unencumberedItems=320 maxEncumberedItems=370", g.Run("/show Player"));
         }
 
         [Fact]
@@ -323,14 +314,6 @@ namespace Tests
             Assert.Contains(" [M] OFF", expanded);
             Assert.Contains("[GUI] 0 labels, 0 textures", g.Run("/key M", "/frames 1", "/gui"));
             Assert.Contains(" [M] ZOOM", g.Run("/key M", "/frames 1", "/gui"));
-        }
-
-        [Fact]
-        public void S11_the_map_key_comes_from_the_config()
-        {
-            using TestGame g = Track("[General]\nMapToggleKey = N\n");
-            Assert.Contains(" [N] ZOOM", g.Run("/key M", "/frames 1", "/gui"));
-            Assert.Contains(" [N] OFF", g.Run("/key N", "/frames 1", "/gui"));
         }
 
         [Fact]

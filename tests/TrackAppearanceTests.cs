@@ -222,6 +222,16 @@ namespace Tests
                                                "_WORLDTINT = (0.937255, 0.901961, 0.800000, 1.000000)", "_FOGDITHERAMOUNT = 0.42" })
                 Assert.Contains(global, fx);
             Assert.Contains("_WORLDBRIGHT = 0.3", g.Run("trackfx bright 0.3", "/frames 1", "/fx"));
+
+            FXManager.FXZoneStore high = new FXManager.FXZoneStore { priority = 20, data = other };
+            Zone();
+            FXManager.fxZones.Enqueue(high, 20);
+            FXManager.OnPreRenderFX(Camera.main);
+            Assert.Equal(2, FXManager.fxZones.Count);
+            FXManager.FXZoneStore track = FXManager.fxZones.Dequeue();
+            Assert.Equal(1, track.priority);
+            Assert.Equal(0.000105f, track.data.fogMultiplier, 6);
+            Assert.Same(high, FXManager.fxZones.Dequeue());
         }
 
         [Fact]
