@@ -107,6 +107,7 @@ namespace StationMap
         private int savedUnencumbered = 5;
         private int savedMaxEncumbered = 10;
         private int savedPouchCap = 5;
+        private readonly Dictionary<Inventory.Pouch, (int cap, int large)> savedPouchCaps = new Dictionary<Inventory.Pouch, (int cap, int large)>();
         private bool inventoryExpanded;
         private GUIStyle guiTitleStyle, guiLabelStyle, guiSmallStyle;
         private AudioClip clipButtonPress, clipGeneratorOnline, clipVictory, clipElevChime, clipElevBeep;
@@ -250,8 +251,8 @@ namespace StationMap
                 WorldLoader worldLoader = WorldLoader.instance;
                 M_Level current = worldLoader == null ? null : worldLoader.GetCurrentLevel()?.GetLevel();
                 // If the loaded level changes during a run, the whole run is stopped and restarted
-                // on the next eligible frame.
-                if (running && current != level) Reset();
+                // once readyFrame is reached.
+                if (running && current != level) { Reset(); return; }
                 ENT_Player player = ENT_Player.playerObject;
                 if (current == null || player == null || player.IsDead() || CL_GameManager.gMan == null || CL_GameManager.gMan.isPaused) return;
 
@@ -355,6 +356,7 @@ namespace StationMap
                     object v = capFieldOrig.GetValue(inv);
                     if (v is int) savedPouchCap = (int)v;
                 }
+                savedPouchCaps.Clear();
                 inventoryExpanded = true;
             }
 
@@ -368,6 +370,8 @@ namespace StationMap
                 if (p == null) return;
                 if (p.maxCapacity < cap || p.maxLargeCapacity < cap)
                 {
+                    // Each pouch's own capacities are kept for the restore, once per run.
+                    if (!savedPouchCaps.ContainsKey(p)) savedPouchCaps[p] = (p.maxCapacity, p.maxLargeCapacity);
                     p.maxCapacity = cap;
                     p.maxLargeCapacity = cap;
                     p.UpdatePouch();
@@ -411,12 +415,18 @@ namespace StationMap
             FieldInfo capField = typeof(Inventory).GetField("pouchMaxCapacity",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
             if (capField != null) capField.SetValue(inv, savedPouchCap);
+            // A pouch that was raised gets its own capacities back; any other gets the saved pouch capacity.
+            void RestorePouch(Inventory.Pouch p) {
+                if (p == null) return;
+                (int cap, int large) c = savedPouchCaps.TryGetValue(p, out var own) ? own : (savedPouchCap, savedPouchCap);
+                p.maxCapacity = c.cap; p.maxLargeCapacity = c.large; p.UpdatePouch();
+            }
             List<Inventory.Pouch> allPouches = inv.GetAllPouches();
-            if (allPouches != null) { foreach (Inventory.Pouch p in allPouches) { if (p != null) { p.maxCapacity = savedPouchCap; p.maxLargeCapacity = savedPouchCap; p.UpdatePouch(); } } }
+            if (allPouches != null) { foreach (Inventory.Pouch p in allPouches) RestorePouch(p); }
             // Only update pouch capacities; never clear the inventory
             FieldInfo pouchStorage = typeof(Inventory).GetField("pouches", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
             System.Collections.Generic.List<Inventory.Pouch> store = pouchStorage != null ? pouchStorage.GetValue(inv) as System.Collections.Generic.List<Inventory.Pouch> : null;
-            if (store != null) { foreach (Inventory.Pouch p in store) { if (p != null) { p.maxCapacity = savedPouchCap; p.maxLargeCapacity = savedPouchCap; p.UpdatePouch(); } } }
+            if (store != null) { foreach (Inventory.Pouch p in store) RestorePouch(p); }
             // Encumbrance is always recalculated on restore, since capacities may have dropped
             // below what the player is carrying.
             inv.CalculateEncumberance(false);

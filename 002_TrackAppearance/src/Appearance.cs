@@ -68,6 +68,8 @@ namespace TrackAppearance
         /// </summary>
         private readonly List<(Material mat, bool isTop, float layerAlpha, float peakPos, bool isNativeUnlit)> verticalFogMats = new();
         private Mesh? verticalFogMesh;
+        /// <summary>Glow copies made for the projector panel by the last scene upgrade.</summary>
+        private readonly List<Material> projectorGlowMats = new();
 
         private bool hammerCheckedForEntry;
 
@@ -456,6 +458,10 @@ namespace TrackAppearance
                 MeshFilter? cube14SourceFilter = null;
                 MeshRenderer? cube14SourceRenderer = null;
 
+                // Glow copies made for an earlier level instance are released before new ones are made.
+                foreach (Material oldGlow in projectorGlowMats) UnityEngine.Object.Destroy(oldGlow);
+                projectorGlowMats.Clear();
+
                 MeshFilter[] filters = level.GetComponentsInChildren<MeshFilter>(true);
                 for (int i = 0; i < filters.Length; i++)
                 {
@@ -518,6 +524,7 @@ namespace TrackAppearance
                             // Works on a copy, so the material used elsewhere keeps its emission.
                             Material glow = new Material(current[0]);
                             glow.name = "WKMap_TRACK_ProjectorGlow";
+                            projectorGlowMats.Add(glow);
                             if (glow.HasProperty("_EmissionMultiplier"))
                             {
                                 glow.SetFloat("_EmissionMultiplier", 1.5f);
