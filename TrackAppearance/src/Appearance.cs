@@ -1357,7 +1357,7 @@ namespace TrackAppearance
 
         // ENV_VendingMachine (native purchase logic: check items, text displays, deduct inventory, spawn item)
         // Asynchronously extracts an interactive ENV_VendingMachine from a level's native prefab asset
-        private System.Collections.IEnumerator SpawnInteractiveVendorRoutine(M_Level targetLevel, PropSpawn vSpawn)
+        private IEnumerator SpawnInteractiveVendorRoutine(M_Level targetLevel, PropSpawn vSpawn)
         {
             // The template is cached across level entries; the extracted clone is kept with
             // DontDestroyOnLoad.
