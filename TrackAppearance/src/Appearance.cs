@@ -1617,8 +1617,8 @@ namespace TrackAppearance
             // Without any purchases, no TrackUnlimitedVendor is added.
             if (vm != null && purchases != null && purchases.Count > 0)
             {
-                TrackUnlimitedVendor veneerHost = vendorGo.GetComponent<TrackUnlimitedVendor>() ?? vendorGo.AddComponent<TrackUnlimitedVendor>();
-                veneerHost.Initialize(vm, purchases);
+                TrackUnlimitedVendor unlimitedVendor = vendorGo.GetComponent<TrackUnlimitedVendor>() ?? vendorGo.AddComponent<TrackUnlimitedVendor>();
+                unlimitedVendor.Initialize(vm, purchases);
             }
 
             // TrackUnlimitedVendor has been initialized before this activation.
