@@ -811,7 +811,7 @@ namespace TrackAppearance
                 {
                     // The outermost layer of each stack is plain white, unscrolled and at alpha
                     // 1.0, which closes off the view.
-                    bool isZeroDensity = (i == heights.Length - 1);
+                    bool isOutermost = (i == heights.Length - 1);
                     // peakPos runs 0..1 across the stack, in 0.125 steps for the 9 bottom layers
                     // and 1/11 steps for the 12 top ones. Each stack needs at least two heights;
                     // with one, this divides 0 by 0.
@@ -827,7 +827,7 @@ namespace TrackAppearance
                     {
                         // fogTex is never null here, because LoadPng misses fall back to the white
                         // texture.
-                        mat.SetTexture("_MainTex", isZeroDensity ? Texture2D.whiteTexture : fogTex!);
+                        mat.SetTexture("_MainTex", isOutermost ? Texture2D.whiteTexture : fogTex!);
                         // Tiling falls with distance from the play area (bottom 22 to 1, top 26 to
                         // 1), so the near layers show a finer pattern.
                         mat.SetTextureScale("_MainTex", Vector2.one * layerUvScales[i]);
@@ -846,12 +846,12 @@ namespace TrackAppearance
                         if (mat.HasProperty("_ROUNDMULT")) mat.SetFloat("_ROUNDMULT", 0f);
 
                         // Per-layer alternating scroll speeds
-                        float scrollX = isZeroDensity ? 0f : ((i % 2 == 0) ? 1f : -1f) * (0.008f - i * 0.0005f);
+                        float scrollX = isOutermost ? 0f : ((i % 2 == 0) ? 1f : -1f) * (0.008f - i * 0.0005f);
                         // Scroll speed shrinks outward: X goes from 0.008 at layer 0 to 0.003 at
                         // layer 10, and Y from 0.004 to 0.0015. X flips sign on every odd layer
                         // and Y is positive only on layers 0, 3, 6 and 9, so neighbouring layers
                         // drift apart.
-                        float scrollY = isZeroDensity ? 0f : ((i % 3 == 0) ? 1f : -1f) * (0.004f - i * 0.00025f);
+                        float scrollY = isOutermost ? 0f : ((i % 3 == 0) ? 1f : -1f) * (0.004f - i * 0.00025f);
                         if (mat.HasProperty("_ScrollX")) mat.SetFloat("_ScrollX", scrollX);
                         if (mat.HasProperty("_ScrollY")) mat.SetFloat("_ScrollY", scrollY);
                     }
