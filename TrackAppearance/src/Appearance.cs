@@ -2128,7 +2128,7 @@ namespace TrackAppearance
 
                 // Pills and grubs are ruled out before any other check, so they never get turbo
                 // even if their buff carries speed.
-                bool isGrub = IsMatch(goName, "pill") || IsMatch(itemName, "pill") || IsMatch(prefabName, "pill") ||
+                bool isPillOrGrub = IsMatch(goName, "pill") || IsMatch(itemName, "pill") || IsMatch(prefabName, "pill") ||
                               IsMatch(goName, "grub") || IsMatch(itemName, "grub") || IsMatch(prefabName, "grub");
 
                 // Any buff with a positive addSpeed or addGroundedSpeed entry counts as an
@@ -2138,7 +2138,7 @@ namespace TrackAppearance
                     (string.Equals(b.id, "addSpeed", StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(b.id, "addGroundedSpeed", StringComparison.OrdinalIgnoreCase)));
 
-                bool isInjector = !isGrub && (IsMatch(goName, "injector") || IsMatch(itemName, "injector") || IsMatch(prefabName, "injector") ||
+                bool isInjector = !isPillOrGrub && (IsMatch(goName, "injector") || IsMatch(itemName, "injector") || IsMatch(prefabName, "injector") ||
                                               IsMatch(goName, "syringe") || IsMatch(itemName, "syringe") || IsMatch(prefabName, "syringe") ||
                                               IsMatch(buffId, "injector") || IsMatch(buffId, "syringe") || IsMatch(buffId, "adrenaline") || IsMatch(buffId, "stim") ||
                                               hasSpeedBuff);
