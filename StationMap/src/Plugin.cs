@@ -93,7 +93,7 @@ namespace StationMap
         private Vector3 elevCabWorldPos = new Vector3(-15.781f, 145.070f, 4.92f);
 
         private readonly List<GameObject> activeFaceObjects = new List<GameObject>();
-        private readonly System.Collections.Generic.HashSet<int> spawnedFaceThresholds = new System.Collections.Generic.HashSet<int>();
+        private readonly HashSet<int> spawnedFaceThresholds = new HashSet<int>();
         /// <summary>
         /// Always sorted, distinct and within 1..14 once parsed.
         /// </summary>
@@ -350,7 +350,7 @@ namespace StationMap
                 savedUnencumbered = inv.unencumberedItems;
                 savedMaxEncumbered = inv.maxEncumberedItems;
                 FieldInfo capFieldOrig = typeof(Inventory).GetField("pouchMaxCapacity",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                    BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 if (capFieldOrig != null)
                 {
                     object v = capFieldOrig.GetValue(inv);
@@ -384,7 +384,7 @@ namespace StationMap
             inv.maxEncumberedItems = cap + 50;
 
             FieldInfo capField = typeof(Inventory).GetField("pouchMaxCapacity",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             // The pouch capacity field is read and written by reflection and skipped when no field
             // of that name exists.
             if (capField != null) capField.SetValue(inv, cap);
@@ -394,8 +394,8 @@ namespace StationMap
             // Pouches are bumped both through GetAllPouches and the private pouches list, so any
             // pouch reachable only one way is still covered.
             if (allPouches != null) { foreach (Inventory.Pouch p in allPouches) BumpPouch(p); }
-            FieldInfo pouchStorage = typeof(Inventory).GetField("pouches", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-            System.Collections.Generic.List<Inventory.Pouch> store = pouchStorage != null ? pouchStorage.GetValue(inv) as System.Collections.Generic.List<Inventory.Pouch> : null;
+            FieldInfo pouchStorage = typeof(Inventory).GetField("pouches", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            List<Inventory.Pouch> store = pouchStorage != null ? pouchStorage.GetValue(inv) as List<Inventory.Pouch> : null;
             if (store != null) { foreach (Inventory.Pouch p in store) BumpPouch(p); }
             // CalculateEncumberance is called only when a limit or a pouch actually changed.
             if (changed) inv.CalculateEncumberance(false);
@@ -413,7 +413,7 @@ namespace StationMap
             inv.unencumberedItems = savedUnencumbered;
             inv.maxEncumberedItems = savedMaxEncumbered;
             FieldInfo capField = typeof(Inventory).GetField("pouchMaxCapacity",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (capField != null) capField.SetValue(inv, savedPouchCap);
             // A pouch that was raised gets its own capacities back; any other gets the saved pouch capacity.
             void RestorePouch(Inventory.Pouch p) {
@@ -424,8 +424,8 @@ namespace StationMap
             List<Inventory.Pouch> allPouches = inv.GetAllPouches();
             if (allPouches != null) { foreach (Inventory.Pouch p in allPouches) RestorePouch(p); }
             // Only update pouch capacities; never clear the inventory
-            FieldInfo pouchStorage = typeof(Inventory).GetField("pouches", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-            System.Collections.Generic.List<Inventory.Pouch> store = pouchStorage != null ? pouchStorage.GetValue(inv) as System.Collections.Generic.List<Inventory.Pouch> : null;
+            FieldInfo pouchStorage = typeof(Inventory).GetField("pouches", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            List<Inventory.Pouch> store = pouchStorage != null ? pouchStorage.GetValue(inv) as List<Inventory.Pouch> : null;
             if (store != null) { foreach (Inventory.Pouch p in store) RestorePouch(p); }
             // Encumbrance is always recalculated on restore, since capacities may have dropped
             // below what the player is carrying.

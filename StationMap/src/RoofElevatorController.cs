@@ -75,7 +75,7 @@ namespace StationMap
                 int n = GetActivatedCount != null ? GetActivatedCount() : 0;
                 if (ClipBeep != null && ENT_Player.playerObject != null)
                     AudioManager.PlaySound(ClipBeep, ENT_Player.playerObject.transform.position, 0.8f, 0.65f, 0f, false, 1f, (AudioMixerGroup)null, "");
-                WKMapLoader.MapApi.ShowTitle(string.Format("ELEVATOR LOCKED — ACTIVATE ALL 15 RADARS ({0}/15)", n));
+                MapApi.ShowTitle(string.Format("ELEVATOR LOCKED — ACTIVATE ALL 15 RADARS ({0}/15)", n));
                 // The button stays active while locked, so the player can press again after more
                 // radars are on.
                 if (Button != null) Button.active = true;
