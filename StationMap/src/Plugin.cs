@@ -2557,8 +2557,8 @@ namespace StationMap
                 float xCol = r * RowStepX;
 
                 // Bridge Center Line
-                Vector2 bStart = WorldToMap(xCol, (MaxBeaconTowerRange + 0f) * TowerStepZ);
-                Vector2 bEnd = WorldToMap(xCol, (-MaxBeaconTowerRange - 0f) * TowerStepZ);
+                Vector2 bStart = WorldToMap(xCol, MaxBeaconTowerRange * TowerStepZ);
+                Vector2 bEnd = WorldToMap(xCol, -MaxBeaconTowerRange * TowerStepZ);
                 DrawRect(bStart.x - 1f, bStart.y, 2f, bEnd.y - bStart.y, sailBridgeC);
 
                 // Tower dots on Sail Center Line

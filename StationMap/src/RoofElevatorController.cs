@@ -2,7 +2,6 @@ namespace StationMap
 {
     using System;
     using UnityEngine;
-    using UnityEngine.Audio;
     using WKMapLoader;
 
     /// <summary>
@@ -62,7 +61,7 @@ namespace StationMap
 
             ENT_Player player = ENT_Player.playerObject;
             if (ClipChime != null && player != null)
-                AudioManager.PlaySound(ClipChime, player.transform.position, 0.9f, 1f, 0f, false, 1f, (AudioMixerGroup)null, "");
+                AudioManager.PlaySound(ClipChime, player.transform.position, 0.9f, 1f, 0f, false, 1f, null, "");
         }
 
         public void OnButtonPressed()
@@ -74,7 +73,7 @@ namespace StationMap
                 // With no count delegate assigned, the message shows 0.
                 int n = GetActivatedCount != null ? GetActivatedCount() : 0;
                 if (ClipBeep != null && ENT_Player.playerObject != null)
-                    AudioManager.PlaySound(ClipBeep, ENT_Player.playerObject.transform.position, 0.8f, 0.65f, 0f, false, 1f, (AudioMixerGroup)null, "");
+                    AudioManager.PlaySound(ClipBeep, ENT_Player.playerObject.transform.position, 0.8f, 0.65f, 0f, false, 1f, null, "");
                 MapApi.ShowTitle(string.Format("ELEVATOR LOCKED — ACTIVATE ALL 15 RADARS ({0}/15)", n));
                 // The button stays active while locked, so the player can press again after more
                 // radars are on.
