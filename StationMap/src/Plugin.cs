@@ -2562,7 +2562,7 @@ namespace StationMap
                 DrawRect(bStart.x - 1f, bStart.y, 2f, bEnd.y - bStart.y, sailBridgeC);
 
                 // Tower dots on Sail Center Line
-                for (int t = -10; t <= MaxBeaconTowerRange; t++)
+                for (int t = -MaxBeaconTowerRange; t <= MaxBeaconTowerRange; t++)
                 {
                     Vector2 p = WorldToMap(xCol, t * TowerStepZ);
                     float ds = expanded ? 3f : 2f;
