@@ -1160,8 +1160,7 @@ namespace StationMap
             button.projectilesCanPress = true;
             button.pressSound = clipButtonPress;
             button.activeEvent = new UnityEngine.Events.UnityEvent();
-            int capturedId = id;
-            button.activeEvent.AddListener(() => Activate(capturedId));
+            button.activeEvent.AddListener(() => Activate(id));
             marker.Button = button;
 
             // Label for console management
@@ -1968,8 +1967,7 @@ namespace StationMap
                 // 255 at defaults; with 30 per station it asks for 705, and markers late in the
                 // hierarchy, such as the start clusters, get nothing.
                 int remainingBudget = 340 - spawnedCount;
-                int r = SpawnRoachCluster(roachMarker.transform.position, roachMarker.Count, 3.8f, remainingBudget, ref rust, ref gold, ref white);
-                spawnedCount += r;
+                spawnedCount += SpawnRoachCluster(roachMarker.transform.position, roachMarker.Count, 3.8f, remainingBudget, ref rust, ref gold, ref white);
                 if (spawnedCount >= 340) break;
             }
             Logger.LogInfo($"Spawned {spawnedCount} native DEN_Roach across center + flanking rows (rusty={rust}, gold={gold}, white={white}).");
