@@ -965,8 +965,8 @@ namespace StationMap
                 else if (!excludeZero)
                 {
                     // Side sails get one tower within two of the start row, which may be tower 0.
-                    int tInt = UnityEngine.Random.Range(-2, 3);
-                    picks.Add(tInt);
+                    int nearTower = UnityEngine.Random.Range(-2, 3);
+                    picks.Add(nearTower);
                 }
 
                 // Take at most 2 towers from each side's shuffled pool
@@ -2360,7 +2360,7 @@ namespace StationMap
             {
                 // All 15 IDs are taken in RunState without Activate, so no per-station pumping or
                 // roaches happen; UnlockRoofEvacuation switches the lamps off.
-                for (int tracker = 1; tracker <= 15; tracker++) run.Activate(tracker);
+                for (int id = 1; id <= 15; id++) run.Activate(id);
                 UnlockRoofEvacuation();
                 CommandConsole.Log("Unlocked roof Elevator_Tether_01 (15/15)!");
                 return;
@@ -2380,7 +2380,7 @@ namespace StationMap
             if (sub == "win")
             {
                 // Skips the elevator and wins directly.
-                for (int tracker = 1; tracker <= 15; tracker++) run.Activate(tracker);
+                for (int id = 1; id <= 15; id++) run.Activate(id);
                 TriggerCleanInstantVictory();
                 CommandConsole.Log("Triggered instant clean victory (no fireworks).");
                 return;

@@ -152,15 +152,15 @@ namespace StationMap
             {
                 // Uses the camera's backward direction so the relocation lands out of view,
                 // ReleashDistance (68 m) horizontally from the player.
-                Vector3 retreatPoint = -Camera.main.transform.forward;
-                retreatPoint.y = 0f;
-                if (retreatPoint.sqrMagnitude < 0.01f)
-                    retreatPoint = Vector3.forward;
+                Vector3 retreatDir = -Camera.main.transform.forward;
+                retreatDir.y = 0f;
+                if (retreatDir.sqrMagnitude < 0.01f)
+                    retreatDir = Vector3.forward;
 
-                retreatPoint.Normalize();
-                Vector3 idealRadio = targetPos + retreatPoint * ReleashDistance;
-                idealRadio.y = Mathf.Max(MinDeckY + 1.0f, player.transform.position.y + 1.5f);
-                transform.position = idealRadio;
+                retreatDir.Normalize();
+                Vector3 retreatPos = targetPos + retreatDir * ReleashDistance;
+                retreatPos.y = Mathf.Max(MinDeckY + 1.0f, player.transform.position.y + 1.5f);
+                transform.position = retreatPos;
                 return;
             }
 

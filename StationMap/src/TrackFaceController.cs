@@ -53,14 +53,14 @@ namespace StationMap
             // position.
             if (dist > MaxLeashDistance && Camera.main != null)
             {
-                Vector3 camFwdFlat = -Camera.main.transform.forward;
-                camFwdFlat.y = 0f;
-                if (camFwdFlat.sqrMagnitude < 0.01f)
-                    camFwdFlat = Vector3.back;
+                Vector3 camBackFlat = -Camera.main.transform.forward;
+                camBackFlat.y = 0f;
+                if (camBackFlat.sqrMagnitude < 0.01f)
+                    camBackFlat = Vector3.back;
 
-                camFwdFlat.Normalize();
+                camBackFlat.Normalize();
                 // Relocate behind player at safe height instead of despawning
-                Vector3 nearSpawn = playerPos + camFwdFlat * ReleashDistance + Vector3.up * 6.0f;
+                Vector3 nearSpawn = playerPos + camBackFlat * ReleashDistance + Vector3.up * 6.0f;
                 // Ends at least 19.5 high and always 4 m or more above the player.
                 nearSpawn.y = Mathf.Max(MinFlightY + 2.0f, playerPos.y + 4.0f);
                 transform.position = nearSpawn;
