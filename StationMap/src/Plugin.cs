@@ -1034,7 +1034,7 @@ namespace StationMap
             marker.RowIndex = rowIndex;
             marker.TowerIndex = towerIndex;
 
-            // 1. Cloned radar body
+            // Cloned radar body
             if (radarBodyTemplate != null)
             {
                 // Only re-seat Y if the model's mesh bottom is not already near local Y=0
@@ -1075,7 +1075,7 @@ namespace StationMap
                 bodyCol.center = new Vector3(0f, 1.85f, 0.05f);
                 bodyCol.size = new Vector3(0.45f, 3.7f, 0.45f);
 
-                // 2. Cloned button cap (visual only), kept at the same offset from the body as in the template,
+                // Cloned button cap (visual only), kept at the same offset from the body as in the template,
                 // painted with the offline material until the station is activated.
                 MeshRenderer buttonRend = null;
                 if (radarButtonTemplate != null)
@@ -1096,7 +1096,7 @@ namespace StationMap
                 marker.ButtonRenderer = buttonRend;
             }
 
-            // 3. Red OFF-beacon lamp
+            // Red OFF-beacon lamp
             GameObject lampGo = new GameObject("RedBeaconLamp");
             lampGo.transform.SetParent(go.transform, false);
             lampGo.transform.localPosition = new Vector3(0f, 4.4f, 0.6f);
@@ -1135,7 +1135,7 @@ namespace StationMap
                 baseSize: 3.6f, angularFactor: 0.0125f, maxSize: 56f, phase: phaseOffset + 1.0f);
             marker.BeaconHalos = new GameObject[] { low.gameObject, mid.gameObject, top.gameObject };
 
-            // 4. Trigger collider on the model's button.
+            // Trigger collider on the model's button.
             GameObject btnGo = new GameObject($"GeneratorButton_{id:00}");
             btnGo.layer = interactLayer;
             btnGo.transform.SetParent(go.transform, false);
@@ -1686,7 +1686,7 @@ namespace StationMap
                         DEN_Roach[] roachInside = handle.Result.GetComponentsInChildren<DEN_Roach>(true)
                             .Where(r => r != null && IsValidCrawlerRoach(r.gameObject)).ToArray();
 
-                        // 1. Plain crawler (neither gold nor platinum)
+                        // Plain crawler (neither gold nor platinum)
                         if (cachedRoachPrefab == null)
                         {
                             DEN_Roach rusty = roachInside.FirstOrDefault(r => r.gameObject.name.IndexOf("Gold", StringComparison.OrdinalIgnoreCase) < 0 &&
@@ -1695,14 +1695,14 @@ namespace StationMap
                             if (rusty != null) cachedRoachPrefab = CloneAndPersist(rusty.gameObject, "TRACK_RoachTemplate");
                         }
 
-                        // 2. Gold
+                        // Gold
                         if (cachedGoldRoachPrefab == null)
                         {
                             DEN_Roach gold = roachInside.FirstOrDefault(r => r.gameObject.name.IndexOf("Gold", StringComparison.OrdinalIgnoreCase) >= 0);
                             if (gold != null) cachedGoldRoachPrefab = CloneAndPersist(gold.gameObject, "TRACK_RoachGoldTemplate");
                         }
 
-                        // 3. Platinum (white)
+                        // Platinum (white)
                         if (cachedWhiteRoachPrefab == null)
                         {
                             DEN_Roach white = roachInside.FirstOrDefault(r => r.gameObject.name.IndexOf("Plat", StringComparison.OrdinalIgnoreCase) >= 0);
