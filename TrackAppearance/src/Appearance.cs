@@ -414,14 +414,14 @@ namespace TrackAppearance
                     return local;
                 }
             }
-            string knownDir = Path.Combine(BepInEx.Paths.PluginPath, "WKMapLoader", "maps");
+            string knownDir = Path.Combine(Paths.PluginPath, "WKMapLoader", "maps");
             if (File.Exists(Path.Combine(knownDir, requiredFile)))
             {
                 return knownDir;
             }
             try
             {
-                string[] match = Directory.GetFiles(BepInEx.Paths.PluginPath, requiredFile, SearchOption.AllDirectories);
+                string[] match = Directory.GetFiles(Paths.PluginPath, requiredFile, SearchOption.AllDirectories);
                 if (match.Length > 0)
                 {
                     return Path.GetDirectoryName(match[0])!;
@@ -2129,7 +2129,7 @@ namespace TrackAppearance
                 // Pills and grubs are ruled out before any other check, so they never get turbo
                 // even if their buff carries speed.
                 bool isPillOrGrub = IsMatch(goName, "pill") || IsMatch(itemName, "pill") || IsMatch(prefabName, "pill") ||
-                              IsMatch(goName, "grub") || IsMatch(itemName, "grub") || IsMatch(prefabName, "grub");
+                                    IsMatch(goName, "grub") || IsMatch(itemName, "grub") || IsMatch(prefabName, "grub");
 
                 // Any buff with a positive addSpeed or addGroundedSpeed entry counts as an
                 // injector, whatever the item is named.
